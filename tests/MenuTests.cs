@@ -41,6 +41,9 @@ namespace EveNavD.Tests
             Assert.True(NavUI.MenuOpen);
             foreach (string row in new[] { "Alpha I", "Approach", "Orbit", "Keep at range", "Align to", "Warp to" })
                 Assert.Contains(row, Labels);
+            Cursor.lockState = CursorLockMode.Locked;
+            Host.Frame();
+            Assert.False(NavUI.MenuOpen);
         }
 
         [Fact]
@@ -189,7 +192,7 @@ namespace EveNavD.Tests
             Assert.False(NavApi.IsMenuOpen);
             OpenOn(Host.Near);
             Assert.True(NavApi.IsMenuOpen);
-            Assert.Contains("Mark", Labels);
+            Assert.Single(Labels, "Mark");
             Assert.DoesNotContain("Second", Labels);
             Assert.DoesNotContain("Hidden", Labels);
             Assert.DoesNotContain("Broken", Labels);
@@ -216,9 +219,10 @@ namespace EveNavD.Tests
         public void OverviewHooks_OpenTheMenuAtARow_DrawItAfterThePanel_AndReportTheTarget()
         {
             Assert.Equal(0, OverviewApi.ActiveTargetAstroId());
+            // The panel opens the menu from its own handling of the right button's press.
             Host.FreeCursor();
-            OverviewApi.RowContextMenu(NavTarget.FromPlanet(Host.Second), new Vector2(600f, 300f));
-            Host.Frame();
+            Host.Frame(() => Input.buttonsDown.Add(1),
+                () => OverviewApi.RowContextMenu(NavTarget.FromPlanet(Host.Second), new Vector2(600f, 300f)));
             Assert.Equal(610f, Host.Labels.First(p => p.text == "Alpha II").rect.x);
 
             Host.Frame(null, () => OverviewApi.DrawnFrame = Time.frameCount);
