@@ -3,8 +3,8 @@
  *   dotnet run --project example -- [approach|orbit|keep|align|warp|stop] [range m] [seconds] [near|far]
  * Defaults: approach 2000 20 near. Prints the plugin's log as it comes, once a second the mode,
  * the distance to the target's surface, the relative speed and how far the travel points off the
- * target, and at the end the lines that the HUD painted. Stop first approaches for a few seconds, then stops from the menu that a right
- * click on empty space opens.
+ * target, and at the end the lines that the HUD painted. Stop first approaches for a few
+ * seconds, then stops from the menu that a right click on empty space opens.
  */
 using System;
 using System.Collections.Generic;
@@ -55,18 +55,18 @@ namespace EveNavD.Example
             }
             if (!ok)
             {
-                Console.WriteLine("the menu showed no such row; painted: " + string.Join(" | ", Painted(host)));
+                Console.WriteLine("the menu showed no such row; painted: " + string.Join(" | ", LabelTexts(host)));
                 return 1;
             }
 
             host.Fly(seconds, s => Report(host, target, s));
-            Console.WriteLine("HUD: " + string.Join(" | ", Painted(host)));
+            Console.WriteLine("HUD: " + string.Join(" | ", LabelTexts(host)));
             return 0;
         }
 
-        private static IEnumerable<string> Painted(Host host)
+        private static IEnumerable<string> LabelTexts(Host host)
         {
-            foreach (Painted p in host.Labels) yield return p.text;
+            foreach (Painted label in host.Labels) yield return label.text;
         }
 
         private static void Report(Host host, PlanetData target, int second)

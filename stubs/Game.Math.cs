@@ -36,8 +36,6 @@ public struct VectorLF3
         if (n < 1e-12) return 0d;
         return Math.Acos(Math.Max(-1d, Math.Min(1d, Dot(a, b) / n))) * (180d / Math.PI);
     }
-
-    public override string ToString() => "(" + x.ToString("0.0") + ", " + y.ToString("0.0") + ", " + z.ToString("0.0") + ")";
 }
 
 public static class Maths

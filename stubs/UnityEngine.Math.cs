@@ -26,7 +26,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float k) => new Vector2(a.x / k, a.y / k);
         // The engine drops z when a screen position is used as a 2D point.
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     public struct Vector3
@@ -99,7 +98,6 @@ namespace UnityEngine
         // Left and top edges are inside, right and bottom edges outside, so rows that touch never
         // both contain a point.
         public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
-        public override string ToString() => "(x:" + x + ", y:" + y + ", w:" + width + ", h:" + height + ")";
     }
 
     public struct Color
