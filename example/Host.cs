@@ -20,6 +20,8 @@ namespace EveNavD.Example
         // One plugin for the process, as the loader makes one; each Start is a fresh Awake.
         private static NavPlugin _plugin;
         private long _tick;
+        // Astro id to universe position, gathered while the bodies are made.
+        private readonly Dictionary<int, VectorLF3> _bodies = new Dictionary<int, VectorLF3>();
 
         public Player Player;
         public PlayerMove_Sail Sail;
@@ -68,8 +70,6 @@ namespace EveNavD.Example
             LookAt = Pos(Near);
             Follow();
         }
-
-        private readonly Dictionary<int, VectorLF3> _bodies = new Dictionary<int, VectorLF3>();
 
         private StarData Star(int id, int index, string name, VectorLF3 pos)
         {

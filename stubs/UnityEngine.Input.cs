@@ -71,7 +71,6 @@ namespace UnityEngine
 
     public enum EventType
     {
-        Layout,
         Repaint
     }
 

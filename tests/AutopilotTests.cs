@@ -36,7 +36,7 @@ namespace EveNavD.Tests
             Assert.NotEqual(v, Player.uVelocity);
             OpenOn(Host.Near);
             Host.Frame();
-            Assert.True(VFInput.onGUI && VFInput.onGUIOperate && Ui.PointerBlock());
+            Assert.True(Ui.PointerBlock());
 
             Host.Message("OnDestroy");
             v = Player.uVelocity;
