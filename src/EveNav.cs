@@ -501,8 +501,9 @@ namespace EveNavD.Nav
         // differences of uPos/uPosNext.
         private static void CaptureOrbitPlane()
         {
-            // Starts from the north pole on every capture; the branches below overwrite it.
-            _orbitPlane = VectorLF3.unit_y;
+            // Starts from the north pole on every capture for another target; the branches below
+            // overwrite it, and the same target keeps its earlier plane for the check below.
+            if (Target == null || _orbitPlaneTarget != Target.astroId) _orbitPlane = VectorLF3.unit_y;
             var player = GameMain.mainPlayer;
             if (player == null || Target == null || !Target.valid) return;
 

@@ -1201,7 +1201,7 @@ namespace EveNavD.Nav
             panel = new Rect(boxX, boxY, boxW, boxH);
             check = new Rect(boxX + 12f, boxY + boxH - 8f - 24f, boxW - 24f, 24f);
             // no box drawn -> no clickable checkbox
-            if (!navActive && !NavCfg.ShowFlightPath.Value) check = new Rect(0, 0, 0, 0);
+            if (!NavCfg.ShowHud.Value || (!navActive && !NavCfg.ShowFlightPath.Value)) check = new Rect(0, 0, 0, 0);
         }
 
         // -------------------------------------------------------------------

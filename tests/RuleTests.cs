@@ -110,6 +110,10 @@ namespace EveNavD.Tests
             Player.uVelocity = V(0, 200, 0);
             Issue(NavMode.Orbit, Host.Near);
             Assert.Equal(1d, EveNav.OrbitPlaneNormal.x, 9);
+            // Issued again on the same body with no relative motion, the earlier plane stays.
+            Player.uVelocity = O;
+            Issue(NavMode.Orbit, Host.Near);
+            Assert.Equal(1d, EveNav.OrbitPlaneNormal.x, 9);
 
             // Second moves along y and the ship sits on that line, so their relative motion is
             // head-on and the plane comes from Second's orbit around its star at the origin.
