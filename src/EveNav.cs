@@ -240,8 +240,8 @@ namespace EveNavD.Nav
             if (player.warping)
             {
                 // While warping, only steer the velocity toward the target without spending sail energy.
-                VectorLF3 steer = NavMath.AlignVelocity(player.uPosition, Target.pos, Target.vel, player.uVelocity, maxAccel, 1.0 / 60.0, NavCfg.AlignDrift.Value);
-                VectorLF3 d = NavMath.StepDelta(player.uVelocity, steer, 1.0 / 60.0, maxAccel);
+                VectorLF3 steer = NavMath.AlignVelocity(player.uPosition, Target.pos, Target.vel, player.uVelocity, maxAccel, NavMath.TickDt, NavCfg.AlignDrift.Value);
+                VectorLF3 d = NavMath.StepDelta(player.uVelocity, steer, NavMath.TickDt, maxAccel);
                 // While warping, the mode's wanted velocity is ignored and only alignment toward
                 // the target is applied, with no sail energy charged.
                 if (d.magnitude > 1e-6) player.uVelocity = player.uVelocity + d;
@@ -249,7 +249,7 @@ namespace EveNavD.Nav
             }
 
             // Each tick assumes a 1/60 s step.
-            dv = NavMath.StepDelta(player.uVelocity, wantVel, 1.0 / 60.0, maxAccel);
+            dv = NavMath.StepDelta(player.uVelocity, wantVel, NavMath.TickDt, maxAccel);
             // Changes of 1e-6 or less are skipped, so a ship already at its wanted velocity spends
             // no energy.
             if (dv.magnitude > 1e-6)
@@ -309,7 +309,7 @@ namespace EveNavD.Nav
                     if (player.uVelocity.magnitude > 1.0 && centreDist > range + 1.0
                         && NavMath.AngleDeg(player.uVelocity, toTarget) > NavCfg.ApproachAlignDeg.Value)
                     {
-                        return NavMath.AlignVelocity(player.uPosition, targetPos, targetVel, player.uVelocity, maxAccel, 1.0 / 60.0, NavCfg.AlignDrift.Value);
+                        return NavMath.AlignVelocity(player.uPosition, targetPos, targetVel, player.uVelocity, maxAccel, NavMath.TickDt, NavCfg.AlignDrift.Value);
                     }
                     // WarpEngaged is always false here, so warp is requested only when forced and
                     // the gap exceeds ShouldWarp's resume distance.
@@ -333,7 +333,7 @@ namespace EveNavD.Nav
                 }
 
                 case NavMode.Align:
-                    return NavMath.AlignVelocity(player.uPosition, targetPos, targetVel, player.uVelocity, maxAccel, 1.0 / 60.0, NavCfg.AlignDrift.Value);
+                    return NavMath.AlignVelocity(player.uPosition, targetPos, targetVel, player.uVelocity, maxAccel, NavMath.TickDt, NavCfg.AlignDrift.Value);
 
                 default:
                     // Any other mode simply moves with the target.

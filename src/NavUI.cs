@@ -1623,7 +1623,7 @@ namespace EveNavD.Nav
             if (!AstroPicker.Project(astroId, radius, cam, halfFovTan, screenH, out sp, out r))
                 return;
             // The stored ball radius is at least 13, so tiny bodies still get a visible circle.
-            float ball = Mathf.Max(r, 13f);
+            float ball = Mathf.Max(r, AstroPicker.RingMinPx);
             float d = (sp / scale - mouse).sqrMagnitude;
             // Only a strictly closer body wins, so on a tie the first probed body (a star before
             // its planets) keeps the pick.
