@@ -75,17 +75,17 @@ namespace EveNavD.Nav
             if (!Project(astroId, uRadius, cam, halfFovTan, screenH, out Vector2 c, out float pr)) return;
             // The raised radius is used for the circle test and the name plate offset, while the
             // score below uses the raw projected radius pr.
-            float ringTarget = Mathf.Max(pr, RingMinPx);
+            float ringPx = Mathf.Max(pr, RingMinPx);
             float dx = c.x - guiMouse.x;
             float dy = c.y - guiMouse.y;
-            float rr = ringTarget + pad;
+            float rr = ringPx + pad;
             bool inRing = dx * dx + dy * dy <= rr * rr;
             bool inName = false;
             // The name plate is tested only after a ring miss, so a point inside both counts as a
             // ring hit.
             if (!inRing && useName)
             {
-                inName = NameRect(c, ringTarget, name).Contains(guiMouse);
+                inName = NameRect(c, ringPx, name).Contains(guiMouse);
             }
             if (!inRing && !inName) return;
 

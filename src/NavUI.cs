@@ -733,8 +733,7 @@ namespace EveNavD.Nav
 
             // Warp is issued as Approach with the third argument true; align and any other key go
             // through ModeOf unchanged with false.
-            bool orbitNow = key == "warp";
-            EveNav.Issue(key == "warp" ? NavMode.Approach : mode, _target, orbitNow);
+            EveNav.Issue(key == "warp" ? NavMode.Approach : mode, _target, key == "warp");
             Tip(ModeLabel(key) + "  ·  " + _target.name);
         }
 
@@ -1341,12 +1340,12 @@ namespace EveNavD.Nav
             // direction of travel: project a point ahead on the CURRENT
             // velocity (two seconds of travel, kept between 200 m and 20 km)
             double probe = Math.Min(20000d, Math.Max(200d, speed * 2d));
-            Vector2 unit;
+            Vector2 probePoint;
             float r;
             Vector2 map;
             if (AstroPicker.ProjectUPos(p.uPosition + p.uVelocity.normalized * probe, 0, cam,
-                halfFovTan, screenH, out unit, out r))
-                map = unit / scale - origin;
+                halfFovTan, screenH, out probePoint, out r))
+                map = probePoint / scale - origin;
             else
             {
                 // probe not projectable: fall back to the world direction
@@ -1363,8 +1362,8 @@ namespace EveNavD.Nav
             // fwd turned by 90 degrees, used to spread the two barbs.
             Vector2 side = new Vector2(-fwd.y, fwd.x);
 
-            const float BASE = 34f;   // visible arrow length
-            Vector2 tip = origin + fwd * BASE;
+            const float LENGTH = 34f;   // visible arrow length
+            Vector2 tip = origin + fwd * LENGTH;
             // The haft runs 23 units from the ship; both barbs run from the tip back to points 4.6
             // either side of the haft's end.
             Vector2 axisEnd = tip - fwd * 11f;          // straight part of the haft
