@@ -236,7 +236,6 @@ namespace EveNavD.Nav
             // before any velocity is applied this tick.
             HandleWarp(player, sail, wantsWarp);
 
-            VectorLF3 dv;
             if (player.warping)
             {
                 // While warping, only steer the velocity toward the target without spending sail energy.
@@ -249,7 +248,7 @@ namespace EveNavD.Nav
             }
 
             // Each tick assumes a 1/60 s step.
-            dv = NavMath.StepDelta(player.uVelocity, wantVel, NavMath.TickDt, maxAccel);
+            VectorLF3 dv = NavMath.StepDelta(player.uVelocity, wantVel, NavMath.TickDt, maxAccel);
             // Changes of 1e-6 or less are skipped, so a ship already at its wanted velocity spends
             // no energy.
             if (dv.magnitude > 1e-6)

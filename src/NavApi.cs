@@ -22,7 +22,7 @@ namespace EveNavD.Nav
     // Public extension point. Other plugins may add rows to the navigation menu.
     public static class NavApi
     {
-        private static readonly System.Collections.Generic.List<NavMenuItem> _items = new System.Collections.Generic.List<NavMenuItem>();
+        private static readonly List<NavMenuItem> _items = new List<NavMenuItem>();
 
         // Re-adding the same Key is ignored.
         public static void AddMenuItem(NavMenuItem item)

@@ -187,8 +187,7 @@ namespace EveNavD.Nav
             // The unit travel direction times cos plus the perpendicular unit axis times sin is
             // again a unit vector, so the result keeps magnitude speed while turning by maxRot
             // toward d.
-            VectorLF3 rotated = (currentVel * (ca / speed) + axis * sa) * speed;
-            return rotated;
+            return (currentVel * (ca / speed) + axis * sa) * speed;
         }
 
         // STOP: fly to zero in the ship's galaxy frame.

@@ -1389,7 +1389,7 @@ namespace EveNavD.Nav
             // Falls back to 2000 without a mecha; acceleration is that speed times AccelRatio,
             // never below 5 %, so 2000 with a ratio of 0.02 gives 100.
             double maxSpeed = p.mecha != null ? p.mecha.maxSailSpeed : 2000.0;
-            double accel = maxSpeed * Math.Max(0.05, (double)NavCfg.AccelRatio.Value);
+            double accel = maxSpeed * Math.Max(0.05, NavCfg.AccelRatio.Value);
 
             // 360 steps of 1/30 s simulate 12 seconds ahead.
             const int STEPS = 360;
