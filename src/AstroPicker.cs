@@ -6,7 +6,6 @@
  * along is the running best target and its score, by reference, and nothing is cached between
  * calls, so each pick reads the current galaxy, camera and config.
  */
-using System;
 using UnityEngine;
 using EveNavD.Core;
 

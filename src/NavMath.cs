@@ -6,8 +6,6 @@
  * distance. StepDelta turns a wanted velocity into a per-tick change bounded by maxAccel*TickDt,
  * so large jumps in the command are spread over several ticks.
  */
-using UnityEngine;
-
 namespace EveNavD.Nav
 {
     // Pure helper math for the navigation controllers.

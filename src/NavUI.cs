@@ -11,11 +11,7 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using EveNavD.Core;
-using HarmonyLib;
 using UnityEngine;
 
 namespace EveNavD.Nav

@@ -78,11 +78,3 @@ namespace BepInEx.Logging
         private void Write(string level, object data) => Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
     }
 }
-
-namespace BepInEx.Bootstrap
-{
-    // The loader's plugin chain; the plugin imports its namespace and calls nothing in it.
-    public static class Chainloader
-    {
-    }
-}
