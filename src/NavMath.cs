@@ -94,7 +94,7 @@ namespace EveNavD.Nav
         }
 
         // KEEP RANGE: extends APPROACH by regulating d around a standoff SHELL — want is the centre,
-        // the band ±0.4% of it (so ~200 ls at 50 000 ls).
+        // the band ±0.4% of it (so ~200 m at 50 000 m).
         // Inside the band no radial command (holds); outside an APPROACH-style brake to the band edge. No orbit.
         public static VectorLF3 KeepRangeVelocity(VectorLF3 pos, VectorLF3 bodyPos, VectorLF3 bodyVel,
             double wantDistance, double maxSpeed, double maxAccel)
